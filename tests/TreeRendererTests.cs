@@ -161,7 +161,12 @@ namespace TerrainModule.Tests
             Assert.Equal(3, meshes.Count);
             foreach (DrawCall draw in meshes)
                 Assert.True(Near(draw.position, s_MeshTrees[0]) || Near(draw.position, s_MeshTrees[1]));
-            Assert.Equal(8, ((DrawCall)Draws(draws, "close")[0]).mesh.vertices.Length);
+            Mesh closeMesh = ((DrawCall)Draws(draws, "close")[0]).mesh;
+            Assert.Equal(8, closeMesh.vertices.Length);
+            // Corner offsets for the shader, and prototype 0's imposter cell, the left half.
+            Assert.Equal(new Vector2(-2.5f, 0), closeMesh.uv2[0]);
+            Assert.Equal(new Vector2(2.5f, 12), closeMesh.uv2[3]);
+            Assert.Equal(new Vector2(0.5f, 1), closeMesh.uv[3]);
             Mesh batch = ((DrawCall)Assert.Single(Draws(draws, "batch"))).mesh;
             Assert.Equal(2000, batch.vertices.Length);
             // The camera lies toward -x of the batch, so the trees with the largest x come first.
