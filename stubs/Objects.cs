@@ -147,12 +147,6 @@ namespace UnityEngine
         {
             m_Floats[name] = v;
         }
-
-        // Unset names read as 0.
-        public float GetFloat(string name)
-        {
-            return m_Floats[name] == null ? 0f : (float)m_Floats[name];
-        }
     }
 
     public class Transform
