@@ -49,17 +49,19 @@ namespace UnityEngineInternal {
             TreeInstance[] instances = binTree.instances;
             float[] xs = new float[instances.Length];
             float[] zs = new float[instances.Length];
+            Bounds extent = new Bounds(Vector3.Scale(instances[0].position, scale), Vector3.zero);
             for (int i = 0; i < instances.Length; i++) {
                 Vector3 scaledPosition = Vector3.Scale(instances[i].position, scale);
                 xs[i] = scaledPosition.x;
                 zs[i] = scaledPosition.z;
+                extent.Encapsulate(scaledPosition);
             }
-            Array.Sort(xs);
-            Array.Sort(zs);
 
-            int last = instances.Length - 1;
-            bool alongX = xs[last] - xs[0] >= zs[last] - zs[0];
+            // Only the axis that is cut needs sorting.
+            bool alongX = extent.size.x >= extent.size.z;
             float[] values = alongX ? xs : zs;
+            Array.Sort(values);
+            int last = instances.Length - 1;
             if (values[last] == values[0])
                 return false;
 
