@@ -91,13 +91,13 @@ namespace UnityEngineInternal {
         }
 
         /// <summary>
-        /// Unlike CalculateBounds, the prototype box here is not scaled by the instance's width and
-        /// height.
+        /// Like CalculateBounds, the prototype box is scaled by the instance's width and height.
         /// </summary>
         private static void EncapsulateBounds(ref Bounds bounds, TreeInstance instance, TreeDatabase.Prototype[] prototypes, Vector3 position, Vector3 scale) {
             Vector3 pos = Vector3.Scale(instance.position, scale);
-            bounds.Encapsulate(pos + prototypes[instance.prototypeIndex].bounds.min + position);
-            bounds.Encapsulate(pos + prototypes[instance.prototypeIndex].bounds.max + position);
+            Vector3 widthScale = new Vector3(instance.widthScale, instance.heightScale, instance.widthScale);
+            bounds.Encapsulate(pos + Vector3.Scale(widthScale, prototypes[instance.prototypeIndex].bounds.min) + position);
+            bounds.Encapsulate(pos + Vector3.Scale(widthScale, prototypes[instance.prototypeIndex].bounds.max) + position);
         }
 
         /// <summary>

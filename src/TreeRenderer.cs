@@ -39,8 +39,8 @@ namespace UnityEngineInternal
         bool m_UseLightmap;
 
         /// <summary>
-        /// If no prototype has materials the renderer stays unset (no database, no tree), so Render
-        /// and RenderShadowCasters return at once.
+        /// If no prototype has materials the renderer stays unset (no database, no tree), so Render,
+        /// RenderShadowCasters, InjectTree and SetupMaterials return at once.
         /// </summary>
         public TreeRenderer(TreeDatabase database, Vector3 position)
         {
@@ -89,6 +89,8 @@ namespace UnityEngineInternal
         /// </summary>
         public void SetupMaterials()
         {
+            if (m_Database == null)
+                return;
             Shader tree = Shader.Find("Hidden/TerrainEngine/BillboardTree");
             if (!m_BillboardMaterial)
             {
@@ -109,6 +111,8 @@ namespace UnityEngineInternal
         /// </summary>
         public void InjectTree(TreeInstance newTree)
         {
+            if (m_Database == null)
+                return;
             if (m_TreeBinaryTree == null || !TreeBinaryTreeBuilder.Add(m_TreeBinaryTree, newTree, m_Database.prototypes, m_Position, m_TerrainSize, kTreesPerBatch))
             {
                 m_TreeBinaryTree = TreeBinaryTreeBuilder.Build(m_Database.m_Instances, m_Database.prototypes, m_Position, m_TerrainSize, TreeRenderer.kTreesPerBatch);

@@ -150,6 +150,9 @@ namespace TerrainModule.Tests
             Assert.Empty(Render(unset, MakeCamera(), 100));
             unset.RenderShadowCasters(MakeCamera(), kMeshDistance, 100, 0);
             Assert.Empty(Graphics.draws);
+            unset.InjectTree(MakeTree(115, 130, 0));
+            unset.SetupMaterials();
+            Assert.Empty(Render(unset, MakeCamera(), 100));
         }
 
         [Fact]
@@ -246,6 +249,13 @@ namespace TerrainModule.Tests
                     drawn |= Near(draw.position, renderer.GetPosition(tree));
                 Assert.True(drawn);
             }
+
+            // Add widens the bounds by the scaled prototype box, as Build does.
+            TreeBinaryTree leaf = TreeBinaryTreeBuilder.Build(injected, database.prototypes, Vector3.zero, database.terrainData.size, 500);
+            TreeInstance tall = MakeTree(120, 120, 0);
+            tall.heightScale = 3;
+            Assert.True(TreeBinaryTreeBuilder.Add(leaf, tall, database.prototypes, Vector3.zero, database.terrainData.size, 500));
+            Assert.Equal(36, leaf.bounds.max.y, 3);
 
             database.m_Instances = new TreeInstance[] { database.m_Instances[2] };
             renderer.RemoveTrees(Vector3.zero, 0, -1);
