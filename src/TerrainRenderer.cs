@@ -106,16 +106,16 @@ namespace UnityEngineInternal
 		/// </summary>
 		private int GetIndex(int x, int y, int level)
 		{
-			int num = 0;
+			int index = 0;
 			for (int i = 0; i < level; i++)
 			{
-				int num2 = 1 << m_Levels - i;
-				num += num2 * num2;
+				int levelPatchCount = 1 << m_Levels - i;
+				index += levelPatchCount * levelPatchCount;
 			}
-			int num3 = 1 << m_Levels - level;
-			num += num3 * y;
-			num += x;
-			return num;
+			int patchCount = 1 << m_Levels - level;
+			index += patchCount * y;
+			index += x;
+			return index;
 		}
 
 		private QuadTreeNode GetNode(int x, int y, int level)
@@ -124,26 +124,26 @@ namespace UnityEngineInternal
 			{
 				return null;
 			}
-			int num = 1 << m_Levels - level;
+			int patchCount = 1 << m_Levels - level;
 			// Coordinates one step past an edge are looked up at the same level in the adjacent
 			// landscape. With no adjacent landscape they give null.
-			if (x < 0 || x >= num || y < 0 || y >= num)
+			if (x < 0 || x >= patchCount || y < 0 || y >= patchCount)
 			{
 				if (x == -1 && m_LeftNeighbor != null)
 				{
-					return m_LeftNeighbor.GetNode(num - 1, y, level);
+					return m_LeftNeighbor.GetNode(patchCount - 1, y, level);
 				}
-				if (x == num && m_RightNeighbor != null)
+				if (x == patchCount && m_RightNeighbor != null)
 				{
 					return m_RightNeighbor.GetNode(0, y, level);
 				}
-				if (y == num && m_TopNeighbor != null)
+				if (y == patchCount && m_TopNeighbor != null)
 				{
 					return m_TopNeighbor.GetNode(x, 0, level);
 				}
 				if (y == -1 && m_BottomNeighbor != null)
 				{
-					return m_BottomNeighbor.GetNode(x, num - 1, level);
+					return m_BottomNeighbor.GetNode(x, patchCount - 1, level);
 				}
 				return null;
 			}
@@ -157,20 +157,20 @@ namespace UnityEngineInternal
 				renderer = null;
 				return null;
 			}
-			int num = 1 << m_Levels - level;
-			if (x < 0 || x >= num || y < 0 || y >= num)
+			int patchCount = 1 << m_Levels - level;
+			if (x < 0 || x >= patchCount || y < 0 || y >= patchCount)
 			{
 				if (x == -1 && m_LeftNeighbor != null)
 				{
 					renderer = m_LeftNeighbor;
-					return m_LeftNeighbor.GetNode(num - 1, y, level);
+					return m_LeftNeighbor.GetNode(patchCount - 1, y, level);
 				}
-				if (x == num && m_RightNeighbor != null)
+				if (x == patchCount && m_RightNeighbor != null)
 				{
 					renderer = m_RightNeighbor;
 					return m_RightNeighbor.GetNode(0, y, level);
 				}
-				if (y == num && m_TopNeighbor != null)
+				if (y == patchCount && m_TopNeighbor != null)
 				{
 					renderer = m_TopNeighbor;
 					return m_TopNeighbor.GetNode(x, 0, level);
@@ -178,7 +178,7 @@ namespace UnityEngineInternal
 				if (y == -1 && m_BottomNeighbor != null)
 				{
 					renderer = m_BottomNeighbor;
-					return m_BottomNeighbor.GetNode(x, num - 1, level);
+					return m_BottomNeighbor.GetNode(x, patchCount - 1, level);
 				}
 				renderer = null;
 				return null;
@@ -207,16 +207,16 @@ namespace UnityEngineInternal
 				{
 					for (int k = 0; k < GetPatchCountX(i); k++)
 					{
-						QuadTreeNode quadTreeNode = new QuadTreeNode();
-						quadTreeNode.x = k;
-						quadTreeNode.y = j;
-						quadTreeNode.level = i;
-						quadTreeNode.maxHeightError = m_TerrainData.GetMaximumHeightError(quadTreeNode.x, quadTreeNode.y, quadTreeNode.level);
-						quadTreeNode.bounds = m_TerrainData.GetBounds(quadTreeNode.x, quadTreeNode.y, quadTreeNode.level);
+						QuadTreeNode node = new QuadTreeNode();
+						node.x = k;
+						node.y = j;
+						node.level = i;
+						node.maxHeightError = m_TerrainData.GetMaximumHeightError(node.x, node.y, node.level);
+						node.bounds = m_TerrainData.GetBounds(node.x, node.y, node.level);
 						// Bounds from TerrainData are local, so they are moved to world space
 						// here.
-						quadTreeNode.bounds.center += m_Position;
-						m_Quadtree[GetIndex(k, j, i)] = quadTreeNode;
+						node.bounds.center += m_Position;
+						m_Quadtree[GetIndex(k, j, i)] = node;
 					}
 				}
 			}
@@ -224,13 +224,13 @@ namespace UnityEngineInternal
 
 		private Vector3 GetNodePosition(QuadTreeNode node)
 		{
-			Vector3 zero = Vector3.zero;
+			Vector3 position = Vector3.zero;
 			// Patches share their border samples, so one patch spans patchSize - 1 samples, times
 			// 2^level. Example: patch size 17, x scale 2, x 3, level 1 gives 3·2·16·2 = 192.
-			zero.x = (float)(node.x * (1 << (node.level & 0x1f))) * (float)(m_PatchSize - 1) * m_Scale.x;
-			zero.z = (float)(node.y * (1 << (node.level & 0x1f))) * (float)(m_PatchSize - 1) * m_Scale.z;
-			zero += m_Position;
-			return zero;
+			position.x = node.x * (1 << node.level) * (m_PatchSize - 1) * m_Scale.x;
+			position.z = node.y * (1 << node.level) * (m_PatchSize - 1) * m_Scale.z;
+			position += m_Position;
+			return position;
 		}
 
 		/// <summary>
@@ -240,23 +240,23 @@ namespace UnityEngineInternal
 		/// </summary>
 		private int CalculateEdgeMask(QuadTreeNode node)
 		{
-			int num = 0;
+			int edgeMask = 0;
 			for (int i = 0; i < 4; i++)
 			{
-				QuadTreeNode quadTreeNode = FindNeighbor(node, (Direction)i);
-				if (quadTreeNode != null)
+				QuadTreeNode neighbor = FindNeighbor(node, (Direction)i);
+				if (neighbor != null)
 				{
-					if (quadTreeNode.visibility == Visibility.DrawChild || quadTreeNode.visibility == Visibility.DrawSelf)
+					if (neighbor.visibility == Visibility.DrawChild || neighbor.visibility == Visibility.DrawSelf)
 					{
-						num |= 1 << (i & 0x1f & 0x1F);
+						edgeMask |= 1 << i;
 					}
 				}
 				else
 				{
-					num |= 1 << (i & 0x1f & 0x1F);
+					edgeMask |= 1 << i;
 				}
 			}
-			return num;
+			return edgeMask;
 		}
 
 		private QuadTreeNode FindNeighbor(QuadTreeNode node, Direction direction)
@@ -326,15 +326,15 @@ namespace UnityEngineInternal
 		public void RenderStep1(Camera camera, TerrainLighting renderMode, int maxLodLevel, float tau, float splatDistance, int layer)
 		{
 			float nearClipPlane = camera.nearClipPlane;
-			float num = nearClipPlane * Mathf.Tan(camera.fov / 2f * ((float)Math.PI / 180f));
+			float nearPlaneTop = nearClipPlane * Mathf.Tan(camera.fov / 2f * ((float)Math.PI / 180f));
 			float height = camera.pixelRect.height;
-			float num2 = nearClipPlane / Mathf.Abs(num);
-			float num3 = 2f * tau / height;
+			float nearOverTop = nearClipPlane / Mathf.Abs(nearPlaneTop);
+			float tolerance = 2f * tau / height;
 			// kC is the pixel height over (2 · tau · tan(fov/2)). A node splits while its distance
 			// is at most kC times its height error, i.e. while that error would cover more than
 			// tau pixels. Example: fov 60°, 1080 pixels, tau 5 gives kC ≈ 187, so an error of 0.5
 			// splits within about 94 units.
-			float kC = num2 / num3;
+			float kC = nearOverTop / tolerance;
 			// Patch meshes are built with a flag that depends on the mode, so every mesh is freed
 			// and rebuilt.
 			if (renderMode != m_RenderMode)
@@ -342,45 +342,40 @@ namespace UnityEngineInternal
 				m_RenderMode = renderMode;
 				CleanupMeshes();
 			}
-			QuadTreeNode quadTreeNode = rootNode;
 			m_CachedCameraPosition = camera.transform.position;
 			m_CachedMaxLodLevel = maxLodLevel;
 			m_CachedkC = kC;
 			m_CachedSqrSplatDistance = splatDistance * splatDistance;
-			RecursiveCalculateLod(quadTreeNode);
+			RecursiveCalculateLod(rootNode);
 		}
 
 		public void RenderStep2()
 		{
-			QuadTreeNode node = rootNode;
-			EnforceLodTransitions(node);
+			EnforceLodTransitions(rootNode);
 		}
 
 		public void RenderStep3(Camera camera, int layer, float realtimeLightDistance, bool castShadows)
 		{
-			QuadTreeNode node = rootNode;
 			m_CurrentLayer = layer;
 			m_CurrentCamera = camera;
 			m_CastShadows = castShadows;
 			m_CurrentMaterials = m_SplatMaterials.GetMaterials(m_RenderMode, realtimeLightDistance, out m_CurrentMaterialCount);
 			m_CurrentBaseMaterial = m_SplatMaterials.GetSplatBaseMaterial(m_RenderMode);
-			RecursiveRenderMeshes(node);
+			RecursiveRenderMeshes(rootNode);
 		}
 
 		private void CleanupMeshes()
 		{
-			QuadTreeNode[] quadtree = m_Quadtree;
-			for (int i = 0; i < quadtree.Length; i++)
+			foreach (QuadTreeNode node in m_Quadtree)
 			{
-				QuadTreeNode quadTreeNode = quadtree[i];
-				if (quadTreeNode.visibility == Visibility.DrawSelf)
+				if (node.visibility == Visibility.DrawSelf)
 				{
-					RemoveMesh(quadTreeNode);
+					RemoveMesh(node);
 				}
 				// Resetting oldVisibility as well makes the next RenderStep3 build meshes from
 				// scratch.
-				quadTreeNode.visibility = Visibility.LoddedAway;
-				quadTreeNode.oldVisibility = Visibility.LoddedAway;
+				node.visibility = Visibility.LoddedAway;
+				node.oldVisibility = Visibility.LoddedAway;
 			}
 		}
 
@@ -407,25 +402,25 @@ namespace UnityEngineInternal
 		/// </summary>
 		private static float CalculateSqrDistance(Vector3 rkPoint, Bounds rkBox)
 		{
-			Vector3 lhs = rkPoint - rkBox.center;
-			float num = 0f;
+			Vector3 diff = rkPoint - rkBox.center;
+			float sqrDistance = 0f;
 			Vector3 extents = rkBox.extents;
 			for (int i = 0; i < 3; i++)
 			{
-				if (lhs[i] < 0f - extents[i])
+				if (diff[i] < -extents[i])
 				{
-					float num2 = lhs[i] + extents[i];
-					num += num2 * num2;
-					lhs[i] = 0f - extents[i];
+					float delta = diff[i] + extents[i];
+					sqrDistance += delta * delta;
+					diff[i] = -extents[i];
 				}
-				else if (lhs[i] > extents[i])
+				else if (diff[i] > extents[i])
 				{
-					float num3 = lhs[i] - extents[i];
-					num += num3 * num3;
-					lhs[i] = extents[i];
+					float delta = diff[i] - extents[i];
+					sqrDistance += delta * delta;
+					diff[i] = extents[i];
 				}
 			}
-			return num;
+			return sqrDistance;
 		}
 
 		private void MarkChildVisibilityRecurse(QuadTreeNode node, Visibility newVisibility)
@@ -437,58 +432,54 @@ namespace UnityEngineInternal
 			}
 			for (int i = 0; i < 4; i++)
 			{
-				QuadTreeNode quadTreeNode = FindChild(node, (Direction)i);
+				QuadTreeNode child = FindChild(node, (Direction)i);
 				// Stops descending once a child already has the value, since its subtree was
 				// marked with it then.
-				if (quadTreeNode.visibility != newVisibility)
+				if (child.visibility != newVisibility)
 				{
-					quadTreeNode.visibility = newVisibility;
-					MarkChildVisibilityRecurse(quadTreeNode, newVisibility);
+					child.visibility = newVisibility;
+					MarkChildVisibilityRecurse(child, newVisibility);
 				}
 			}
 		}
 
 		public void ReloadPrecomputedError()
 		{
-			QuadTreeNode[] quadtree = m_Quadtree;
-			for (int i = 0; i < quadtree.Length; i++)
+			foreach (QuadTreeNode node in m_Quadtree)
 			{
-				QuadTreeNode quadTreeNode = quadtree[i];
-				quadTreeNode.maxHeightError = m_TerrainData.GetMaximumHeightError(quadTreeNode.x, quadTreeNode.y, quadTreeNode.level);
+				node.maxHeightError = m_TerrainData.GetMaximumHeightError(node.x, node.y, node.level);
 			}
 		}
 
 		public void ReloadBounds()
 		{
-			QuadTreeNode[] quadtree = m_Quadtree;
-			for (int i = 0; i < quadtree.Length; i++)
+			foreach (QuadTreeNode node in m_Quadtree)
 			{
-				QuadTreeNode quadTreeNode = quadtree[i];
-				quadTreeNode.bounds = m_TerrainData.GetBounds(quadTreeNode.x, quadTreeNode.y, quadTreeNode.level);
-				quadTreeNode.bounds.center += m_Position;
+				node.bounds = m_TerrainData.GetBounds(node.x, node.y, node.level);
+				node.bounds.center += m_Position;
 			}
 		}
 
 		private void RecursiveCalculateLod(QuadTreeNode node)
 		{
-			float num = CalculateSqrDistance(m_CachedCameraPosition, node.bounds);
-			float num2 = m_CachedkC * node.maxHeightError;
+			float sqrDistance = CalculateSqrDistance(m_CachedCameraPosition, node.bounds);
+			float splitDistance = m_CachedkC * node.maxHeightError;
 			// Both sides are squared, so no square root is needed.
-			num2 *= num2;
+			splitDistance *= splitDistance;
 			// Level 0 is the finest, so splitting stops at maxLodLevel.
-			if (num <= num2 && node.level != m_CachedMaxLodLevel)
+			if (sqrDistance <= splitDistance && node.level != m_CachedMaxLodLevel)
 			{
 				node.visibility = Visibility.DrawChild;
 				for (int i = 0; i < 4; i++)
 				{
-					QuadTreeNode node2 = FindChild(node, (Direction)i);
-					RecursiveCalculateLod(node2);
+					QuadTreeNode child = FindChild(node, (Direction)i);
+					RecursiveCalculateLod(child);
 				}
 			}
 			else
 			{
 				node.visibility = Visibility.DrawSelf;
-				node.useSplatmap = num < m_CachedSqrSplatDistance;
+				node.useSplatmap = sqrDistance < m_CachedSqrSplatDistance;
 				MarkChildVisibilityRecurse(node, Visibility.LoddedAway);
 			}
 		}
@@ -500,29 +491,29 @@ namespace UnityEngineInternal
 		/// </summary>
 		private void ForceSplit(QuadTreeNode node)
 		{
-			QuadTreeNode quadTreeNode = FindParent(node);
-			if (quadTreeNode.visibility == Visibility.LoddedAway)
+			QuadTreeNode parent = FindParent(node);
+			if (parent.visibility == Visibility.LoddedAway)
 			{
-				ForceSplit(quadTreeNode);
+				ForceSplit(parent);
 			}
-			if (quadTreeNode.visibility == Visibility.DrawSelf)
+			if (parent.visibility == Visibility.DrawSelf)
 			{
 				for (int i = 0; i < 4; i++)
 				{
-					QuadTreeNode quadTreeNode2 = FindChild(quadTreeNode, (Direction)i);
-					quadTreeNode2.visibility = Visibility.DrawSelf;
-					quadTreeNode2.useSplatmap = CalculateSqrDistance(m_CachedCameraPosition, quadTreeNode2.bounds) < m_CachedSqrSplatDistance;
-					MarkChildVisibilityRecurse(quadTreeNode2, Visibility.LoddedAway);
+					QuadTreeNode child = FindChild(parent, (Direction)i);
+					child.visibility = Visibility.DrawSelf;
+					child.useSplatmap = CalculateSqrDistance(m_CachedCameraPosition, child.bounds) < m_CachedSqrSplatDistance;
+					MarkChildVisibilityRecurse(child, Visibility.LoddedAway);
 				}
 				for (int j = 0; j < 4; j++)
 				{
-					QuadTreeNode node2 = FindChild(quadTreeNode, (Direction)j);
+					QuadTreeNode child = FindChild(parent, (Direction)j);
 					// The new children are finer than the parent was, so their own neighbours may
 					// now be too coarse and must be checked again.
-					EnforceLodTransitions(node2);
+					EnforceLodTransitions(child);
 				}
 				// The parent becomes DrawChild only after its children are settled.
-				quadTreeNode.visibility = Visibility.DrawChild;
+				parent.visibility = Visibility.DrawChild;
 			}
 		}
 
@@ -541,15 +532,15 @@ namespace UnityEngineInternal
 				for (int i = 0; i < 4; i++)
 				{
 					TerrainRenderer renderer;
-					QuadTreeNode quadTreeNode = FindNeighborAndRenderer(node, (Direction)i, out renderer);
+					QuadTreeNode neighbor = FindNeighborAndRenderer(node, (Direction)i, out renderer);
 					// A LoddedAway neighbour at this level is drawn coarser. If its parent is also
 					// LoddedAway, the gap is two or more levels, so that parent is split.
-					if (quadTreeNode != null && quadTreeNode.visibility == Visibility.LoddedAway)
+					if (neighbor != null && neighbor.visibility == Visibility.LoddedAway)
 					{
-						QuadTreeNode quadTreeNode2 = renderer.FindParent(quadTreeNode);
-						if (quadTreeNode2.visibility == Visibility.LoddedAway)
+						QuadTreeNode neighborParent = renderer.FindParent(neighbor);
+						if (neighborParent.visibility == Visibility.LoddedAway)
 						{
-							renderer.ForceSplit(quadTreeNode2);
+							renderer.ForceSplit(neighborParent);
 						}
 					}
 				}
@@ -557,8 +548,8 @@ namespace UnityEngineInternal
 			}
 			for (int j = 0; j < 4; j++)
 			{
-				QuadTreeNode node2 = FindChild(node, (Direction)j);
-				EnforceLodTransitions(node2);
+				QuadTreeNode child = FindChild(node, (Direction)j);
+				EnforceLodTransitions(child);
 			}
 		}
 
@@ -585,8 +576,8 @@ namespace UnityEngineInternal
 			{
 				for (int i = 0; i < 4; i++)
 				{
-					QuadTreeNode quadTreeNode = FindChild(node, (Direction)i);
-					RecursiveRemoveMeshes(quadTreeNode);
+					QuadTreeNode child = FindChild(node, (Direction)i);
+					RecursiveRemoveMeshes(child);
 				}
 			}
 			node.oldVisibility = Visibility.LoddedAway;
@@ -594,25 +585,20 @@ namespace UnityEngineInternal
 
 		private void RenderNode(QuadTreeNode node)
 		{
-			int num = m_CurrentLayer;
-			Camera camera = m_CurrentCamera;
 			Vector3 nodePosition = GetNodePosition(node);
-			bool castShadows = m_CastShadows;
 			// Within the splat distance, the patch is drawn once per splat material. Otherwise it
 			// is drawn once with the base material.
 			if (node.useSplatmap)
 			{
-				int num2 = m_CurrentMaterialCount;
-				int num3 = (int)m_RenderMode;
-				for (int i = 0; i < num2; i++)
+				for (int i = 0; i < m_CurrentMaterialCount; i++)
 				{
-					Material material = m_CurrentMaterials[num3, i];
-					Graphics.DrawMesh(node.mesh, nodePosition, Quaternion.identity, material, num, camera, 0, null, castShadows, true);
+					Material material = m_CurrentMaterials[(int)m_RenderMode, i];
+					Graphics.DrawMesh(node.mesh, nodePosition, Quaternion.identity, material, m_CurrentLayer, m_CurrentCamera, 0, null, m_CastShadows, true);
 				}
 			}
 			else
 			{
-				Graphics.DrawMesh(node.mesh, nodePosition, Quaternion.identity, m_CurrentBaseMaterial, num, camera, 0, null, castShadows, true);
+				Graphics.DrawMesh(node.mesh, nodePosition, Quaternion.identity, m_CurrentBaseMaterial, m_CurrentLayer, m_CurrentCamera, 0, null, m_CastShadows, true);
 			}
 		}
 
@@ -666,8 +652,8 @@ namespace UnityEngineInternal
 				{
 					for (int i = 0; i < 4; i++)
 					{
-						QuadTreeNode quadTreeNode = FindChild(node, (Direction)i);
-						RecursiveRemoveMeshes(quadTreeNode);
+						QuadTreeNode child = FindChild(node, (Direction)i);
+						RecursiveRemoveMeshes(child);
 					}
 				}
 			}
@@ -679,16 +665,16 @@ namespace UnityEngineInternal
 				}
 				for (int j = 0; j < 4; j++)
 				{
-					QuadTreeNode quadTreeNode2 = FindChild(node, (Direction)j);
-					RecursiveRenderMeshes(quadTreeNode2);
+					QuadTreeNode child = FindChild(node, (Direction)j);
+					RecursiveRenderMeshes(child);
 				}
 			}
 			else if (node.oldVisibility == Visibility.DrawChild)
 			{
 				for (int k = 0; k < 4; k++)
 				{
-					QuadTreeNode quadTreeNode3 = FindChild(node, (Direction)k);
-					RecursiveRemoveMeshes(quadTreeNode3);
+					QuadTreeNode child = FindChild(node, (Direction)k);
+					RecursiveRemoveMeshes(child);
 				}
 			}
 			else if (node.oldVisibility == Visibility.DrawSelf)
