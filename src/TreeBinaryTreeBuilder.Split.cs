@@ -14,7 +14,7 @@ namespace UnityEngineInternal {
             TreeInstance[] instances = binTree.instances;
             if (instances.Length < minimumInstances * 2 || !SetSplittingPlane(binTree, scale)) {
                 binTree.bounds = CalculateBounds(instances, prototypes, position, scale);
-                binTree.usedPrototypes = CalculateSupportedInstances(instances, prototypes);
+                binTree.usedPrototypes = CalculateUsedPrototypes(instances, prototypes);
                 return;
             }
 

@@ -37,7 +37,7 @@ namespace UnityEngineInternal {
                     binTree.instances[0] = instance;
                     binTree.bounds = CalculateBounds(binTree.instances, prototypes, position, scale);
 
-                    binTree.usedPrototypes = CalculateSupportedInstances(binTree.instances, prototypes);
+                    binTree.usedPrototypes = CalculateUsedPrototypes(binTree.instances, prototypes);
 
                     return true;
                 }
@@ -45,7 +45,7 @@ namespace UnityEngineInternal {
                     binTree.instances = AddToArray(binTree.instances, instance);
                     EncapsulateBounds(ref binTree.bounds, instance, prototypes, position, scale);
 
-                    binTree.usedPrototypes = CalculateSupportedInstances(binTree.instances, prototypes);
+                    binTree.usedPrototypes = CalculateUsedPrototypes(binTree.instances, prototypes);
 
                     return true;
                 }
@@ -104,7 +104,7 @@ namespace UnityEngineInternal {
         /// Returns the sorted, distinct prototype indices used by the instances; for prototypes 2,
         /// 0, 2 it gives [0, 2].
         /// </summary>
-        private static int[] CalculateSupportedInstances(TreeInstance[] instances, TreeDatabase.Prototype[] prototypes) {
+        private static int[] CalculateUsedPrototypes(TreeInstance[] instances, TreeDatabase.Prototype[] prototypes) {
             bool[] usedPrototypes = new bool[prototypes.Length];
             foreach (TreeInstance instance in instances) {
                 usedPrototypes[instance.prototypeIndex] = true;

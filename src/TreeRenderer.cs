@@ -68,10 +68,10 @@ namespace UnityEngineInternal
             // texture as the main texture.
             m_ImposterRenderTexture = new ImposterRenderTexture(database);
 
-            Shader tree = Shader.Find("Hidden/TerrainEngine/BillboardTree");
-            if (!tree)
+            Shader billboardShader = Shader.Find("Hidden/TerrainEngine/BillboardTree");
+            if (!billboardShader)
                 Debug.LogError("Unable to find Hidden/TerrainEngine/BillboardTree shader");
-            m_BillboardMaterial = new Material(tree);
+            m_BillboardMaterial = new Material(billboardShader);
             m_BillboardMaterial.hideFlags = HideFlags.HideAndDontSave;
             m_BillboardMaterial.mainTexture = m_ImposterRenderTexture.texture;
 
@@ -91,16 +91,16 @@ namespace UnityEngineInternal
         {
             if (m_Database == null)
                 return;
-            Shader tree = Shader.Find("Hidden/TerrainEngine/BillboardTree");
+            Shader billboardShader = Shader.Find("Hidden/TerrainEngine/BillboardTree");
             if (!m_BillboardMaterial)
             {
-                m_BillboardMaterial = new Material(tree);
+                m_BillboardMaterial = new Material(billboardShader);
                 m_BillboardMaterial.hideFlags = HideFlags.HideAndDontSave;
                 m_BillboardMaterial.mainTexture = m_ImposterRenderTexture.texture;
             }
             else
             {
-                m_BillboardMaterial.shader = tree;
+                m_BillboardMaterial.shader = billboardShader;
             }
         }
 
