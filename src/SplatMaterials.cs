@@ -30,19 +30,19 @@ namespace UnityEngineInternal
 
 		public Material[,] GetMaterials(TerrainLighting mode, float realtimeLightDistance, out int count)
 		{
-			int num = (int)mode;
+			int modeIndex = (int)mode;
 			for (int i = 0; i < m_PassCount; i++)
 			{
-				if (m_Materials[num, i] == null)
+				if (m_Materials[modeIndex, i] == null)
 				{
-					m_Materials[num, i] = CreateMaterial(mode, i == 0 ? "-FirstPass" : "-AddPass");
-					m_Materials[num, i].SetTexture("_Control", m_TerrainData.alphamapTextures[i]);
+					m_Materials[modeIndex, i] = CreateMaterial(mode, i == 0 ? "-FirstPass" : "-AddPass");
+					m_Materials[modeIndex, i].SetTexture("_Control", m_TerrainData.alphamapTextures[i]);
 					for (int j = 0; j < kLayersPerPass && i * kLayersPerPass + j < m_TerrainData.splatTextures.Length; j++)
 					{
-						m_Materials[num, i].SetTexture("_Splat" + j, m_TerrainData.splatTextures[i * kLayersPerPass + j]);
+						m_Materials[modeIndex, i].SetTexture("_Splat" + j, m_TerrainData.splatTextures[i * kLayersPerPass + j]);
 					}
 				}
-				m_Materials[num, i].SetFloat("_RealtimeLightDistance", realtimeLightDistance);
+				m_Materials[modeIndex, i].SetFloat("_RealtimeLightDistance", realtimeLightDistance);
 			}
 			count = m_PassCount;
 			return m_Materials;
